@@ -8,13 +8,23 @@ public partial class TrayIconViewModel : ObservableObject
     [ObservableProperty]
     private string _toolTipText = "RAMDash - 起動中...";
 
-    [ObservableProperty]
     private RamDiskInfo? _ramDiskInfo;
+
+    // Every value, the first null included, refreshes the tooltip.
+    public RamDiskInfo? RamDiskInfo
+    {
+        get => _ramDiskInfo;
+        set
+        {
+            SetProperty(ref _ramDiskInfo, value);
+            OnRamDiskInfoChanged(value);
+        }
+    }
 
     /// <summary>
     /// Keeps the tray tooltip in step with the disk info; null means no RAM disk exists yet.
     /// </summary>
-    partial void OnRamDiskInfoChanged(RamDiskInfo? value)
+    private void OnRamDiskInfoChanged(RamDiskInfo? value)
     {
         ToolTipText = value != null
             ? $"RAMDash - {value.Summary}"

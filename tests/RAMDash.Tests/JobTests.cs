@@ -52,6 +52,9 @@ public class JobTests : TestEnvironment
             main.UpdateStatus(info);
         };
 
+        await Monitoring.ForceCheckAsync();
+        Assert.Equal("RAMDash - RAMディスク未作成", tray.ToolTipText);
+
         Assert.True(await Driver.CreateAsync('R', 64));
         await Monitoring.ForceCheckAsync();
         Assert.Equal('R', received!.DriveLetter);
