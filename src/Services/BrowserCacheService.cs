@@ -114,8 +114,17 @@ public class BrowserCacheService
             // profiles never share a cache.
             var ramTarget = Path.Combine($@"{drive}:\Cache\Firefox", Path.GetFileName(profile));
 
-            if (TryApplyFirefoxProfile(cachePath, ramTarget))
-                anyApplied = true;
+            // As for Chromium, a failure in one profile is logged and the rest still run, so the
+            // junctions already made are saved below and restore finds them.
+            try
+            {
+                if (TryApplyFirefoxProfile(cachePath, ramTarget))
+                    anyApplied = true;
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"Firefox ({Path.GetFileName(profile)}): キャッシュのリダイレクトに失敗しました", ex);
+            }
         }
 
         if (anyApplied)

@@ -90,7 +90,8 @@ public class SystemAppCacheService
             if (!_junction.IsTargetAccessible(ThumbnailPath))
             {
                 _log.Info("サムネイルキャッシュ: ジャンクションが破損しています。修復します。");
-                RestartExplorerAround(() => _junction.RepairJunction(ThumbnailPath, ramTarget));
+                if (!RestartExplorerAround(() => _junction.RepairJunction(ThumbnailPath, ramTarget)))
+                    return false;
             }
             s.SystemAppCache.ThumbnailCache.Enabled = true;
             _settings.Save(s);
@@ -159,7 +160,7 @@ public class SystemAppCacheService
         var c = s.SystemAppCache.ThumbnailCache;
         if (!c.Enabled) return;
 
-        RestartExplorerAround(() =>
+        var restored = RestartExplorerAround(() =>
         {
             if (_junction.IsJunction(ThumbnailPath))
                 _junction.DeleteJunction(ThumbnailPath);
@@ -168,6 +169,8 @@ public class SystemAppCacheService
             if (!Directory.Exists(ThumbnailPath))
                 Directory.CreateDirectory(ThumbnailPath);
         });
+        // A failure keeps the flag on, so a later restore tries again.
+        if (!restored) return;
 
         c.Enabled = false;
         _settings.Save(s);

@@ -119,6 +119,6 @@ public class ThemeService
     {
         var systemTheme = ApplicationThemeManager.GetSystemTheme();
         // These system themes count as dark; any other value falls back to the light theme.
-        return systemTheme is SystemTheme.Dark or SystemTheme.CapturedMotion or SystemTheme.Glow or SystemTheme.Sunrise or SystemTheme.HC2;
+        return systemTheme is SystemTheme.Dark or SystemTheme.CapturedMotion or SystemTheme.Glow or SystemTheme.HC2;
     }
 }

@@ -100,9 +100,11 @@ public partial class BrowserCacheViewModel : ViewModelBase
 
     partial void OnIsChromeEnabledChanged(bool value)
     {
-        // A change that arrives while a previous toggle is still running is ignored, so only one
-        // apply or restore runs at a time across all three browsers.
-        if (_suppressToggle || IsBusy) return;
+        // A change that arrives while a previous toggle is still running is put back, so only one
+        // apply or restore runs at a time across all three browsers and each toggle shows the real
+        // state.
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isChromeEnabled, nameof(IsChromeEnabled), !value); return; }
         // The task is discarded deliberately because HandleBrowserToggleAsync catches every
         // exception itself and reports it through StatusMessage.
         _ = HandleBrowserToggleAsync(
@@ -115,7 +117,8 @@ public partial class BrowserCacheViewModel : ViewModelBase
 
     partial void OnIsEdgeEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isEdgeEnabled, nameof(IsEdgeEnabled), !value); return; }
         _ = HandleBrowserToggleAsync(
             "Edge",
             value,
@@ -126,7 +129,8 @@ public partial class BrowserCacheViewModel : ViewModelBase
 
     partial void OnIsFirefoxEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isFirefoxEnabled, nameof(IsFirefoxEnabled), !value); return; }
         _ = HandleBrowserToggleAsync(
             "Firefox",
             value,

@@ -145,9 +145,10 @@ public partial class DeveloperCacheViewModel : ViewModelBase
 
     partial void OnIsNpmEnabledChanged(bool value)
     {
-        // A flip made while another switch is in progress is ignored, so only one apply or restore
-        // runs at a time. The switch itself still shows the new value.
-        if (_suppressToggle || IsBusy) return;
+        // A flip made while another switch is in progress is put back, so only one apply or
+        // restore runs at a time and the switch keeps showing the real state.
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isNpmEnabled, nameof(IsNpmEnabled), !value); return; }
         _ = HandleToggleAsync("npm cache", value,
             v => SetToggle(ref _isNpmEnabled, nameof(IsNpmEnabled), v),
             d => _devService.TryApplyNpm(d),
@@ -156,7 +157,8 @@ public partial class DeveloperCacheViewModel : ViewModelBase
 
     partial void OnIsPipEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isPipEnabled, nameof(IsPipEnabled), !value); return; }
         _ = HandleToggleAsync("pip cache", value,
             v => SetToggle(ref _isPipEnabled, nameof(IsPipEnabled), v),
             d => _devService.TryApplyPip(d),
@@ -165,7 +167,8 @@ public partial class DeveloperCacheViewModel : ViewModelBase
 
     partial void OnIsVsCodeEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isVsCodeEnabled, nameof(IsVsCodeEnabled), !value); return; }
         _ = HandleToggleAsync("VSCode cache", value,
             v => SetToggle(ref _isVsCodeEnabled, nameof(IsVsCodeEnabled), v),
             d => _devService.TryApplyVsCode(d),
@@ -174,7 +177,8 @@ public partial class DeveloperCacheViewModel : ViewModelBase
 
     partial void OnIsNuGetEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isNuGetEnabled, nameof(IsNuGetEnabled), !value); return; }
         _ = HandleToggleAsync("NuGet cache", value,
             v => SetToggle(ref _isNuGetEnabled, nameof(IsNuGetEnabled), v),
             d => _devService.TryApplyNuGet(d),

@@ -167,8 +167,10 @@ public partial class GamerCacheViewModel : ViewModelBase
 
     partial void OnIsNvidiaDxEnabledChanged(bool value)
     {
-        // One switch at a time. Changes made while busy, or by SetToggle, are ignored.
-        if (_suppressToggle || IsBusy) return;
+        // One switch at a time. Changes made by SetToggle are ignored; one made while busy is put
+        // back.
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isNvidiaDxEnabled, nameof(IsNvidiaDxEnabled), !value); return; }
         // The task is discarded; HandleToggleAsync catches every exception itself, so none go
         // unobserved.
         _ = HandleToggleAsync("NVIDIA DXCache", value,
@@ -179,7 +181,8 @@ public partial class GamerCacheViewModel : ViewModelBase
 
     partial void OnIsNvidiaGlEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isNvidiaGlEnabled, nameof(IsNvidiaGlEnabled), !value); return; }
         _ = HandleToggleAsync("NVIDIA GLCache", value,
             v => SetToggle(ref _isNvidiaGlEnabled, nameof(IsNvidiaGlEnabled), v),
             d => _gamerService.TryApplyNvidiaGl(d),
@@ -188,7 +191,8 @@ public partial class GamerCacheViewModel : ViewModelBase
 
     partial void OnIsAmdDxEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isAmdDxEnabled, nameof(IsAmdDxEnabled), !value); return; }
         _ = HandleToggleAsync("AMD DxcCache", value,
             v => SetToggle(ref _isAmdDxEnabled, nameof(IsAmdDxEnabled), v),
             d => _gamerService.TryApplyAmdDx(d),
@@ -197,7 +201,8 @@ public partial class GamerCacheViewModel : ViewModelBase
 
     partial void OnIsSteamHtmlEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isSteamHtmlEnabled, nameof(IsSteamHtmlEnabled), !value); return; }
         _ = HandleToggleAsync("Steam htmlcache", value,
             v => SetToggle(ref _isSteamHtmlEnabled, nameof(IsSteamHtmlEnabled), v),
             d => _gamerService.TryApplySteamHtml(d),
@@ -206,7 +211,8 @@ public partial class GamerCacheViewModel : ViewModelBase
 
     partial void OnIsD3dShaderEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        if (IsBusy) { SetToggle(ref _isD3dShaderEnabled, nameof(IsD3dShaderEnabled), !value); return; }
         _ = HandleToggleAsync("DirectX シェーダキャッシュ", value,
             v => SetToggle(ref _isD3dShaderEnabled, nameof(IsD3dShaderEnabled), v),
             d => _gamerService.TryApplyD3dShader(d),

@@ -57,7 +57,9 @@ public partial class SettingsViewModel : ViewModelBase
 
     partial void OnIsAutoStartEnabledChanged(bool value)
     {
-        if (_suppressToggle || IsBusy) return;
+        if (_suppressToggle) return;
+        // A flip made while registration runs is put back, so the toggle keeps the real state.
+        if (IsBusy) { _suppressToggle = true; IsAutoStartEnabled = !value; _suppressToggle = false; return; }
         _ = HandleAutoStartAsync(value);
     }
 

@@ -119,8 +119,10 @@ namespace RAMDash.ViewModels
         partial void OnIsDiscordEnabledChanged(bool value)
         {
             // The same guard as the other handlers: skip changes made by Refresh or SetToggle, and
-            // clicks made while another operation is running.
-            if (_suppressToggle || IsBusy) return;
+            // put back a click made while another operation is running, so the toggle keeps
+            // showing the real state.
+            if (_suppressToggle) return;
+            if (IsBusy) { SetToggle(ref _isDiscordEnabled, nameof(IsDiscordEnabled), !value); return; }
             _ = HandleToggleAsync("Discord cache", value,
                 v => SetToggle(ref _isDiscordEnabled, nameof(IsDiscordEnabled), v),
                 d => _service.TryApplyDiscord(d),
@@ -132,7 +134,8 @@ namespace RAMDash.ViewModels
         // ──────────────────────────────────────────────
         partial void OnIsSpotifyEnabledChanged(bool value)
         {
-            if (_suppressToggle || IsBusy) return;
+            if (_suppressToggle) return;
+            if (IsBusy) { SetToggle(ref _isSpotifyEnabled, nameof(IsSpotifyEnabled), !value); return; }
             _ = HandleToggleAsync("Spotify cache", value,
                 v => SetToggle(ref _isSpotifyEnabled, nameof(IsSpotifyEnabled), v),
                 d => _service.TryApplySpotify(d),
@@ -144,7 +147,8 @@ namespace RAMDash.ViewModels
         // ──────────────────────────────────────────────
         partial void OnIsTeamsEnabledChanged(bool value)
         {
-            if (_suppressToggle || IsBusy) return;
+            if (_suppressToggle) return;
+            if (IsBusy) { SetToggle(ref _isTeamsEnabled, nameof(IsTeamsEnabled), !value); return; }
             _ = HandleToggleAsync("Teams cache", value,
                 v => SetToggle(ref _isTeamsEnabled, nameof(IsTeamsEnabled), v),
                 d => _service.TryApplyTeams(d),
@@ -156,7 +160,8 @@ namespace RAMDash.ViewModels
         // ──────────────────────────────────────────────
         partial void OnIsThumbnailEnabledChanged(bool value)
         {
-            if (_suppressToggle || IsBusy) return;
+            if (_suppressToggle) return;
+            if (IsBusy) { SetToggle(ref _isThumbnailEnabled, nameof(IsThumbnailEnabled), !value); return; }
 
             // The prompt appears before IsBusy is set. Cancel reverts the toggle and does no work.
             var confirm = MessageBox.Show(
@@ -184,9 +189,9 @@ namespace RAMDash.ViewModels
         // ──────────────────────────────────────────────
         private async Task HandleToggleAsync(string name, bool enable, Action<bool> revert, Func<char, bool> applyFn, Action restoreFn)
         {
-            // Setting IsBusy first makes every On...Changed handler return early, so a second
-            // toggle clicked while this one runs is ignored. Since the handlers only start work
-            // and discard the task, this flag is what stops two operations overlapping.
+            // Setting IsBusy first makes every On...Changed handler put its toggle back, so a
+            // second toggle clicked while this one runs does nothing. Since the handlers only
+            // start work and discard the task, this flag is what stops two operations overlapping.
             IsBusy = true;
             try
             {

@@ -130,8 +130,10 @@ public partial class TempFolderViewModel : ViewModelBase
 
     partial void OnIsEnabledChanged(bool value)
     {
-        // While busy, a second flip is ignored, so only one apply or restore runs at a time.
-        if (_suppressToggle || IsBusy) return;
+        // While busy, a second flip is put back, so only one apply or restore runs at a time and the
+        // toggle keeps showing the real state.
+        if (_suppressToggle) return;
+        if (IsBusy) { _suppressToggle = true; IsEnabled = !value; _suppressToggle = false; return; }
         // Fire-and-forget: HandleToggleAsync catches its own exceptions, so none are left
         // unobserved.
         _ = HandleToggleAsync(value);

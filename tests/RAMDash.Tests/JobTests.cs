@@ -102,6 +102,9 @@ public class JobTests : TestEnvironment
         var vm = new TempFolderViewModel(TempFolder, Settings, Log, Driver);
 
         vm.IsEnabled = true;
+        // A flip back while the check runs is undone, so the toggle shows the running apply.
+        vm.IsEnabled = false;
+        Assert.True(vm.IsEnabled);
         await WaitIdle(() => vm.IsBusy);
 
         Assert.False(vm.IsEnabled);
@@ -121,6 +124,8 @@ public class JobTests : TestEnvironment
         Assert.True(vm.IsChromeInstalled);
 
         vm.IsChromeEnabled = true;
+        vm.IsEdgeEnabled = true;
+        Assert.False(vm.IsEdgeEnabled);
         await WaitIdle(() => vm.IsBusy);
         Assert.True(vm.IsChromeEnabled);
         Assert.True(Settings.Load().BrowserCache.Chrome.Enabled);
@@ -143,6 +148,8 @@ public class JobTests : TestEnvironment
         Assert.True(vm.IsNvidiaDxPresent);
 
         vm.IsNvidiaDxEnabled = true;
+        vm.IsNvidiaGlEnabled = true;
+        Assert.False(vm.IsNvidiaGlEnabled);
         await WaitIdle(() => vm.IsBusy);
         Assert.True(vm.IsNvidiaDxEnabled);
         Assert.True(Settings.Load().GamerCache.NvidiaDxCache.Enabled);
@@ -164,6 +171,8 @@ public class JobTests : TestEnvironment
         Assert.True(vm.IsPipPresent);
 
         vm.IsPipEnabled = true;
+        vm.IsNpmEnabled = true;
+        Assert.False(vm.IsNpmEnabled);
         await WaitIdle(() => vm.IsBusy);
         Assert.True(vm.IsPipEnabled);
         Assert.True(Settings.Load().DeveloperCache.PipCache.Enabled);
@@ -184,6 +193,9 @@ public class JobTests : TestEnvironment
         Assert.True(vm.IsDiscordPresent);
 
         vm.IsDiscordEnabled = true;
+        // Another toggle clicked while this one runs is put back at once.
+        vm.IsSpotifyEnabled = true;
+        Assert.False(vm.IsSpotifyEnabled);
         await WaitIdle(() => vm.IsBusy);
         Assert.True(vm.IsDiscordEnabled);
         Assert.True(Settings.Load().SystemAppCache.DiscordCache.Enabled);
@@ -236,6 +248,8 @@ public class JobTests : TestEnvironment
         Assert.False(vm.IsAutoStartEnabled);
 
         vm.IsAutoStartEnabled = true;
+        vm.IsAutoStartEnabled = false;
+        Assert.True(vm.IsAutoStartEnabled);
         await WaitIdle(() => vm.IsBusy);
         Assert.True(File.Exists(TaskFile));
         Assert.True(Settings.Load().AutoStart);
