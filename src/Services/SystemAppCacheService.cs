@@ -169,8 +169,9 @@ public class SystemAppCacheService
             if (!Directory.Exists(ThumbnailPath))
                 Directory.CreateDirectory(ThumbnailPath);
         });
-        // A failure keeps the flag on, so a later restore tries again.
-        if (!restored) return;
+        // A failure keeps the flag on, so a later restore tries again, and is thrown so the caller
+        // reports it instead of a success.
+        if (!restored) throw new IOException("サムネイルキャッシュのリダイレクト解除に失敗しました。");
 
         c.Enabled = false;
         _settings.Save(s);
