@@ -87,7 +87,7 @@ namespace RAMDash.ViewModels
             var settings = _settings.Load();
             _driveLetter = settings.DriveLetter;
 
-            // 使用中ドライブ文字をもとにRAMディスク存在確認（TC-8 / FR-3）
+            // 使用中ドライブ文字をもとにRAMディスク存在確認
             var driveRoot = $"{char.ToUpper(_driveLetter)}:\\";
             // Drive letters are compared in upper case, so a saved 'r' gives "R:\".
             IsRamDiskAvailable = Directory.Exists(driveRoot);
@@ -196,7 +196,7 @@ namespace RAMDash.ViewModels
             try
             {
                 // クリック時点の状態を再確認
-                // driver.GetInfoAsync が null 以外を返す = マウント済みと確認（TC-2, TC-8）
+                // driver.GetInfoAsync が null 以外を返す = マウント済みと確認
                 if (enable && await _driver.GetInfoAsync(_driveLetter) == null)
                 {
                     IsRamDiskAvailable = false;
