@@ -22,7 +22,7 @@ public partial class SettingsView : UserControl
             // Clearing first stops a second Loaded event from adding the text and link again.
             TrialInfoTextBlock.Inlines.Clear();
             TrialInfoTextBlock.Inlines.Add(new Run($"【Trial】使用期限まで残り {App.TrialRemainingDays} 日　"));
-            var link = new Hyperlink(new Run("購入はこちら")) { NavigateUri = new Uri("https://shop.example/items/8527152") };
+            var link = new Hyperlink(new Run("購入はこちら")) { NavigateUri = new Uri(App.PurchaseUrl) };
             link.RequestNavigate += PurchaseLink_RequestNavigate;
             TrialInfoTextBlock.Inlines.Add(link);
             TrialBanner.Visibility = Visibility.Visible;

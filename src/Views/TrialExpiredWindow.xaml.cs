@@ -10,7 +10,7 @@ public partial class TrialExpiredWindow : Window
     {
         InitializeComponent();
         MessageTextBlock.Text = message;
-        PurchaseHyperlink.NavigateUri = new Uri("https://shop.example/items/8527152");
+        PurchaseHyperlink.NavigateUri = new Uri(App.PurchaseUrl);
     }
 
     private void PurchaseHyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
