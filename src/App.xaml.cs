@@ -227,7 +227,7 @@ public partial class App : Application
     /// </summary>
     private async Task RunStartupSequenceAsync()
     {
-        var log = Services!.GetRequiredService<LogService>();
+        var log = Services.GetRequiredService<LogService>();
         var driver = Services.GetRequiredService<IRamDiskDriver>();
         var monitoring = Services.GetRequiredService<MonitoringService>();
 
@@ -324,7 +324,7 @@ public partial class App : Application
 
     private void InitializeTrayIcon()
     {
-        var vm = Services!.GetRequiredService<TrayIconViewModel>();
+        var vm = Services.GetRequiredService<TrayIconViewModel>();
         _trayIcon = new TaskbarIcon
         {
             DataContext = vm,
@@ -402,7 +402,7 @@ public partial class App : Application
 
     private void WireMonitoringEvents()
     {
-        var trayVm = Services!.GetRequiredService<TrayIconViewModel>();
+        var trayVm = Services.GetRequiredService<TrayIconViewModel>();
         var mainVm = Services.GetRequiredService<MainViewModel>();
         var monitoring = Services.GetRequiredService<MonitoringService>();
 
@@ -422,13 +422,8 @@ public partial class App : Application
         var log = _services?.GetService<LogService>();
         try
         {
-            // The window is normally created at startup. The ??= recreates it only if the field is
-            // null, and the null check below cannot be reached.
+            // The window is created at startup; the ??= recreates it only if the field is null.
             _mainWindow ??= new MainWindow { DataContext = Services.GetRequiredService<MainViewModel>() };
-            if (_mainWindow is null)
-            {
-                return;
-            }
 
             MainWindow = _mainWindow;
 
@@ -454,7 +449,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             log?.Error("設定ウィンドウを開けませんでした", ex);
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 $"ウィンドウの表示に失敗しました:\n{ex}",
                 "RAMDash エラー", MessageBoxButton.OK, MessageBoxImage.Error);
         }
@@ -494,7 +489,7 @@ public partial class App : Application
         // usable.
         using var fallbackBitmap = new Bitmap(16, 16);
         using var graphics = Graphics.FromImage(fallbackBitmap);
-        graphics.Clear(global::System.Drawing.Color.DodgerBlue);
+        graphics.Clear(Color.DodgerBlue);
         return Icon.FromHandle(fallbackBitmap.GetHicon());
     }
 }
