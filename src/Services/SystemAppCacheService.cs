@@ -49,7 +49,7 @@ public class SystemAppCacheService
         // Settings are loaded, changed by TrySingle through the item reference and saved even on
         // failure, so a skipped attempt still writes the file back.
         var s = _settings.Load();
-        var ok = TrySingle("Discord cache", "Discord", DiscordPath, $@"{U(driveLetter)}:\AppCache\Discord", driveLetter, s.SystemAppCache.DiscordCache);
+        var ok = TrySingle("Discord cache", "Discord", DiscordPath, $@"{Upper(driveLetter)}:\AppCache\Discord", driveLetter, s.SystemAppCache.DiscordCache);
         _settings.Save(s);
         return ok;
     }
@@ -57,7 +57,7 @@ public class SystemAppCacheService
     public bool TryApplySpotify(char driveLetter)
     {
         var s = _settings.Load();
-        var ok = TrySingle("Spotify cache", "Spotify", SpotifyPath, $@"{U(driveLetter)}:\AppCache\Spotify", driveLetter, s.SystemAppCache.SpotifyCache);
+        var ok = TrySingle("Spotify cache", "Spotify", SpotifyPath, $@"{Upper(driveLetter)}:\AppCache\Spotify", driveLetter, s.SystemAppCache.SpotifyCache);
         _settings.Save(s);
         return ok;
     }
@@ -65,7 +65,7 @@ public class SystemAppCacheService
     public bool TryApplyTeams(char driveLetter)
     {
         var s = _settings.Load();
-        var ok = TrySingle("Teams cache", "Teams", TeamsPath, $@"{U(driveLetter)}:\AppCache\Teams", driveLetter, s.SystemAppCache.TeamsCache);
+        var ok = TrySingle("Teams cache", "Teams", TeamsPath, $@"{Upper(driveLetter)}:\AppCache\Teams", driveLetter, s.SystemAppCache.TeamsCache);
         _settings.Save(s);
         return ok;
     }
@@ -73,7 +73,7 @@ public class SystemAppCacheService
     public bool TryApplyThumbnail(char driveLetter)
     {
         var s = _settings.Load();
-        var ramTarget = $@"{U(driveLetter)}:\SystemCache\Explorer";
+        var ramTarget = $@"{Upper(driveLetter)}:\SystemCache\Explorer";
 
         // The drive root check stops a junction from being created that points at a drive that
         // isn't mounted.
@@ -157,8 +157,8 @@ public class SystemAppCacheService
     public void RestoreThumbnail()
     {
         var s = _settings.Load();
-        var c = s.SystemAppCache.ThumbnailCache;
-        if (!c.Enabled) return;
+        var item = s.SystemAppCache.ThumbnailCache;
+        if (!item.Enabled) return;
 
         var restored = RestartExplorerAround(() =>
         {
@@ -173,7 +173,7 @@ public class SystemAppCacheService
         // reports it instead of a success.
         if (!restored) throw new IOException("サムネイルキャッシュのリダイレクト解除に失敗しました。");
 
-        c.Enabled = false;
+        item.Enabled = false;
         _settings.Save(s);
         _log.Info("サムネイルキャッシュ: リダイレクト解除");
     }
@@ -213,8 +213,7 @@ public class SystemAppCacheService
         {
             // A running app holds its cache files open, so the folder can't be replaced safely;
             // the user must close the app and try again.
-            var pp = Process.GetProcessesByName(processName);
-            if (pp.Length > 0)
+            if (Process.GetProcessesByName(processName).Length > 0)
             {
                 _log.Info(name + ": プロセス起動中のためスキップします。");
                 return false;
@@ -333,7 +332,7 @@ public class SystemAppCacheService
         }
     }
 
-    private static char U(char d) => char.ToUpper(d);
+    private static char Upper(char d) => char.ToUpper(d);
     private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     private static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 }

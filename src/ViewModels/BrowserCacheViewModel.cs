@@ -157,7 +157,7 @@ public partial class BrowserCacheViewModel : ViewModelBase
                 // TryApply系は呼ばれないので、ビジーガードで止められていたトグルをここで戻す。
                 IsRamDiskAvailable = false;
                 revert(false);
-                StatusMessage = $"RAMディスクが見つかりません（対象ドライブはRAMディスクではありません）。先にRAMディスクタブでRAMディスクを作成してください。";
+                StatusMessage = "RAMディスクが見つかりません（対象ドライブはRAMディスクではありません）。先にRAMディスクタブでRAMディスクを作成してください。";
                 return;
             }
 
