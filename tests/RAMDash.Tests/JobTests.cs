@@ -101,11 +101,11 @@ public class JobTests : TestEnvironment
     {
         var vm = new TempFolderViewModel(TempFolder, Settings, Log, Driver);
 
-        vm.IsEnabled = true;
         // A flip back while the check runs is undone, so the toggle shows the running apply.
-        vm.IsEnabled = false;
-        Assert.True(vm.IsEnabled);
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsEnabled = false, () => vm.IsEnabled);
+        vm.IsEnabled = true;
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([true], shown);
 
         Assert.False(vm.IsEnabled);
         Assert.True(vm.IsRamDiskUnavailable);
@@ -123,10 +123,10 @@ public class JobTests : TestEnvironment
         var vm = new BrowserCacheViewModel(Browser, Settings, Log, Driver);
         Assert.True(vm.IsChromeInstalled);
 
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsEdgeEnabled = true, () => vm.IsEdgeEnabled);
         vm.IsChromeEnabled = true;
-        vm.IsEdgeEnabled = true;
-        Assert.False(vm.IsEdgeEnabled);
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([false], shown);
         Assert.True(vm.IsChromeEnabled);
         Assert.True(Settings.Load().BrowserCache.Chrome.Enabled);
         AssertRedirected(Path.Combine(userData, "Default", "Cache"), Path.Combine(@"R:\Cache\Chrome", "Default"));
@@ -147,10 +147,10 @@ public class JobTests : TestEnvironment
         var vm = new GamerCacheViewModel(Gamer, Settings, Log, Driver);
         Assert.True(vm.IsNvidiaDxPresent);
 
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsNvidiaGlEnabled = true, () => vm.IsNvidiaGlEnabled);
         vm.IsNvidiaDxEnabled = true;
-        vm.IsNvidiaGlEnabled = true;
-        Assert.False(vm.IsNvidiaGlEnabled);
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([false], shown);
         Assert.True(vm.IsNvidiaDxEnabled);
         Assert.True(Settings.Load().GamerCache.NvidiaDxCache.Enabled);
         Assert.Equal(cache, Settings.Load().GamerCache.NvidiaDxCache.OriginalPath);
@@ -170,10 +170,10 @@ public class JobTests : TestEnvironment
         var vm = new DeveloperCacheViewModel(Developer, Settings, Log, Driver);
         Assert.True(vm.IsPipPresent);
 
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsNpmEnabled = true, () => vm.IsNpmEnabled);
         vm.IsPipEnabled = true;
-        vm.IsNpmEnabled = true;
-        Assert.False(vm.IsNpmEnabled);
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([false], shown);
         Assert.True(vm.IsPipEnabled);
         Assert.True(Settings.Load().DeveloperCache.PipCache.Enabled);
         AssertRedirected(cache, @"R:\DevCache\pip");
@@ -192,11 +192,11 @@ public class JobTests : TestEnvironment
         var vm = new SystemAppCacheViewModel(SystemApp, Settings, Log, Driver);
         Assert.True(vm.IsDiscordPresent);
 
-        vm.IsDiscordEnabled = true;
         // Another toggle clicked while this one runs is put back at once.
-        vm.IsSpotifyEnabled = true;
-        Assert.False(vm.IsSpotifyEnabled);
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsSpotifyEnabled = true, () => vm.IsSpotifyEnabled);
+        vm.IsDiscordEnabled = true;
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([false], shown);
         Assert.True(vm.IsDiscordEnabled);
         Assert.True(Settings.Load().SystemAppCache.DiscordCache.Enabled);
         AssertRedirected(cache, @"R:\AppCache\Discord");
@@ -247,10 +247,10 @@ public class JobTests : TestEnvironment
         var vm = new SettingsViewModel(new RAMDash.Services.ThemeService(Settings, Log), Startup, Settings, Log);
         Assert.False(vm.IsAutoStartEnabled);
 
+        var shown = ClickOnceBusy(vm, () => vm.IsBusy, () => vm.IsAutoStartEnabled = false, () => vm.IsAutoStartEnabled);
         vm.IsAutoStartEnabled = true;
-        vm.IsAutoStartEnabled = false;
-        Assert.True(vm.IsAutoStartEnabled);
         await WaitIdle(() => vm.IsBusy);
+        Assert.Equal([true], shown);
         Assert.True(File.Exists(TaskFile));
         Assert.True(Settings.Load().AutoStart);
 

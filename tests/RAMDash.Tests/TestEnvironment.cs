@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using RAMDash.Services;
 using RAMDash.ViewModels;
 
@@ -102,6 +103,22 @@ public abstract class TestEnvironment : IDisposable
             Assert.True(DateTime.UtcNow < deadline, "トグル処理が時間内に終わりませんでした。");
             await Task.Delay(20);
         }
+    }
+
+    /// <summary>
+    /// Makes one click the moment the view model turns busy, so the click meets the running
+    /// operation however fast it ends; the list gets what the clicked toggle shows right after.
+    /// </summary>
+    protected static List<bool> ClickOnceBusy(ObservableObject vm, Func<bool> isBusy, Action click, Func<bool> toggle)
+    {
+        var shown = new List<bool>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != "IsBusy" || !isBusy() || shown.Count > 0) return;
+            click();
+            shown.Add(toggle());
+        };
+        return shown;
     }
 
     private static string StubBin
