@@ -49,7 +49,7 @@ public class SystemAppCacheService
         // Settings are loaded, changed by TrySingle through the item reference and saved even on
         // failure, so a skipped attempt still writes the file back.
         var s = _settings.Load();
-        var ok = TrySingle("Discord cache", "Discord", DiscordPath, $@"{Upper(driveLetter)}:\AppCache\Discord", driveLetter, s.SystemAppCache.DiscordCache);
+        var ok = TrySingle("Discord cache", "Discord", DiscordPath, $@"{char.ToUpper(driveLetter)}:\AppCache\Discord", driveLetter, s.SystemAppCache.DiscordCache);
         _settings.Save(s);
         return ok;
     }
@@ -57,7 +57,7 @@ public class SystemAppCacheService
     public bool TryApplySpotify(char driveLetter)
     {
         var s = _settings.Load();
-        var ok = TrySingle("Spotify cache", "Spotify", SpotifyPath, $@"{Upper(driveLetter)}:\AppCache\Spotify", driveLetter, s.SystemAppCache.SpotifyCache);
+        var ok = TrySingle("Spotify cache", "Spotify", SpotifyPath, $@"{char.ToUpper(driveLetter)}:\AppCache\Spotify", driveLetter, s.SystemAppCache.SpotifyCache);
         _settings.Save(s);
         return ok;
     }
@@ -65,7 +65,7 @@ public class SystemAppCacheService
     public bool TryApplyTeams(char driveLetter)
     {
         var s = _settings.Load();
-        var ok = TrySingle("Teams cache", "Teams", TeamsPath, $@"{Upper(driveLetter)}:\AppCache\Teams", driveLetter, s.SystemAppCache.TeamsCache);
+        var ok = TrySingle("Teams cache", "Teams", TeamsPath, $@"{char.ToUpper(driveLetter)}:\AppCache\Teams", driveLetter, s.SystemAppCache.TeamsCache);
         _settings.Save(s);
         return ok;
     }
@@ -73,7 +73,7 @@ public class SystemAppCacheService
     public bool TryApplyThumbnail(char driveLetter)
     {
         var s = _settings.Load();
-        var ramTarget = $@"{Upper(driveLetter)}:\SystemCache\Explorer";
+        var ramTarget = $@"{char.ToUpper(driveLetter)}:\SystemCache\Explorer";
 
         // The drive root check stops a junction from being created that points at a drive that
         // isn't mounted.
@@ -332,7 +332,6 @@ public class SystemAppCacheService
         }
     }
 
-    private static char Upper(char d) => char.ToUpper(d);
     private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     private static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 }
